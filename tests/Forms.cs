@@ -1,5 +1,5 @@
 // The tests' helpers: opening the form as the start does, reading and typing into its fields, and
-// reading the text of the message boxes an action shows (under Xvfb), closing them.
+// making workbooks, reading the text of the message boxes an action shows (under Xvfb), closing them.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
@@ -10,6 +10,7 @@ namespace Tests
     using System.Text;
     using System.Windows.Forms;
     using System.Xml.XPath;
+    using ClosedXML.Excel;
     using InfoPath_Form_Template;
     using Microsoft.Office.InfoPath;
 
@@ -40,6 +41,17 @@ namespace Tests
         public static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
+        public static string Workbook(Action<XLWorkbook> fill)
+        {
+            string file = Path.Combine(NewFolder(), "target.xlsx");
+            using (var book = new XLWorkbook())
+            {
+                fill(book);
+                book.SaveAs(file);
+            }
+            return file;
         }
 
         public static string MessageBoxes(Action action)
