@@ -31,11 +31,6 @@ namespace Tests
             return new[] { sheet.RangeUsed().RangeAddress.ToString() }.Concat(sheet.CellsUsed().Select(c => c.GetString())).ToArray();
         }
 
-        private static string[] Values(XmlFormHostItem form, string xpath)
-        {
-            return form.DataSources["FormLogic"].CreateNavigator().Select(xpath).Cast<XPathNavigator>().Select(n => n.Value).ToArray();
-        }
-
         [Fact]
         public void ExportWithoutAWorkbookWritesANewOneWithASheetPerResult()
         {
@@ -124,13 +119,13 @@ namespace Tests
             });
 
             form.Set("", Location, first);
-            Assert.Equal(new[] { "Report", "Keep" }, Values(form, "/FormLogic/Export/Sheets/Sheet"));
-            Assert.Equal(new[] { "", "AllData", "Report", "Report!Local" }, Values(form, "/FormLogic/Export/Tables/Table/*"));
+            Assert.Equal(new[] { "Report", "Keep" }, form.Values("FormLogic", "/FormLogic/Export/Sheets/Sheet"));
+            Assert.Equal(new[] { "", "AllData", "Report", "Report!Local" }, form.Values("FormLogic", "/FormLogic/Export/Tables/Table/*"));
 
             form.Set("", Location, Workbook(book => book.AddWorksheet("Other")));
             form.Set("", Location, "");
-            Assert.Equal(new[] { "Other" }, Values(form, "/FormLogic/Export/Sheets/Sheet"));
-            Assert.Empty(Values(form, "/FormLogic/Export/Tables/Table"));
+            Assert.Equal(new[] { "Other" }, form.Values("FormLogic", "/FormLogic/Export/Sheets/Sheet"));
+            Assert.Empty(form.Values("FormLogic", "/FormLogic/Export/Tables/Table"));
 
             string notAWorkbook = Path.Combine(NewFolder(), "notes.xlsx");
             File.WriteAllText(notAWorkbook, "notes");

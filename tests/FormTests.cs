@@ -4,7 +4,6 @@ namespace Tests
 {
     using System.IO;
     using System.Xml;
-    using System.Xml.XPath;
     using InfoPath_Form_Template;
     using Microsoft.Office.InfoPath;
     using Xunit;

@@ -33,6 +33,11 @@ namespace Tests
             return form.Node(dataSource, xpath).Value;
         }
 
+        public static string[] Values(this XmlFormHostItem form, string dataSource, string xpath)
+        {
+            return form.DataSources[dataSource].CreateNavigator().Select(xpath, form.NamespaceManager).Cast<XPathNavigator>().Select(n => n.Value).ToArray();
+        }
+
         public static void Set(this XmlFormHostItem form, string dataSource, string xpath, string value)
         {
             form.Node(dataSource, xpath).SetValue(value);

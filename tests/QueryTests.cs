@@ -3,7 +3,6 @@ namespace Tests
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Xml.XPath;
@@ -53,11 +52,6 @@ namespace Tests
             return form;
         }
 
-        private static string[] Results(XmlFormHostItem form, string xpath)
-        {
-            return form.DataSources["QueryResults"].CreateNavigator().Select(xpath).Cast<XPathNavigator>().Select(n => n.Value).ToArray();
-        }
-
         [Fact]
         public void PerformQueryPutsTheRowsIntoFreshResultsAndShowsThem()
         {
@@ -66,8 +60,8 @@ namespace Tests
             form.Click("buttonPerformQuery", Query);
             form.Click("buttonPerformQuery", Query);
 
-            Assert.Equal(new[] { "Fig", "Pear" }, Results(form, "/Results/rows/row/Product"));
-            Assert.Equal(new[] { "false", "1", "Orders" }, Results(form, "/Results/rows/@*"));
+            Assert.Equal(new[] { "Fig", "Pear" }, form.Values("QueryResults", "/Results/rows/row/Product"));
+            Assert.Equal(new[] { "false", "1", "Orders" }, form.Values("QueryResults", "/Results/rows/@*"));
             Assert.Equal("view_ShowResults", form.ViewInfos.CurrentView);
         }
 
@@ -82,7 +76,7 @@ namespace Tests
 
             form.Set("", Query + "/my:Results/my:QueryXml", string.Format(OrdersQuery, 1));
             Assert.Throws<WebException>(() => form.Click("buttonPerformQuery", Query));
-            Assert.Empty(Results(form, "/Results/*"));
+            Assert.Empty(form.Values("QueryResults", "/Results/*"));
         }
 
         [Fact]
@@ -103,10 +97,10 @@ namespace Tests
             form.Click("tabQueryAll", null);
             form.Click("tabQueryAll", null);
 
-            Assert.Equal(new[] { "Apple", "Fig", "Pear", "Fig", "Pear" }, Results(form, "/Results/rows/row/Product"));
-            Assert.Equal(new[] { "1", "2" }, Results(form, "/Results/rows/@queryNum"));
+            Assert.Equal(new[] { "Apple", "Fig", "Pear", "Fig", "Pear" }, form.Values("QueryResults", "/Results/rows/row/Product"));
+            Assert.Equal(new[] { "1", "2" }, form.Values("QueryResults", "/Results/rows/@queryNum"));
             Assert.Equal("view_ShowResults", form.ViewInfos.CurrentView);
-            Assert.Equal(new[] { "Report", "Later" }, form.DataSources["FormLogic"].CreateNavigator().Select("/FormLogic/Export/Sheets/Sheet").Cast<XPathNavigator>().Select(n => n.Value));
+            Assert.Equal(new[] { "Report", "Later" }, form.Values("FormLogic", "/FormLogic/Export/Sheets/Sheet"));
         }
     }
 }
