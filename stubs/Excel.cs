@@ -120,6 +120,7 @@ namespace Microsoft.Office.Interop.Excel
             Book.SaveAs(Path.HasExtension(file) ? file : file + ".xlsx");
         }
 
+        // Closes without saving, as FormCode asks (false).
         public void Close(object saveChanges)
         {
             App.Books.Remove(this);
