@@ -621,10 +621,11 @@ namespace InfoPath_Form_Template {
                     // up last and can be deleted afterwards.
                     Microsoft.Office.Interop.Excel.Worksheet activeSheet = (Microsoft.Office.Interop.Excel.Worksheet)wb.Worksheets.Add(sheet, Type.Missing, Type.Missing, Type.Missing);
                     activeSheet.Name = GenerateSheetName(rows.CreateNavigator());
-                    // Null when a rows element has no row children. WriteDataToSheet then throws
-                    // and the whole export stops.
+                    // Null when a rows element has no row children. That query's sheet is then left
+                    // empty.
                     System.Data.DataTable dt = ds.Tables["row"];
-                    WriteDataToSheet(dt, activeSheet);
+                    if (dt != null)
+                        WriteDataToSheet(dt, activeSheet);
                 }
                 //handle file updates
                 var targetFileName = HandleFileUpdate(excelApp);

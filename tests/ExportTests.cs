@@ -15,7 +15,7 @@ namespace Tests
         private const string Location = "/my:ReportBuilder/my:Export/my:WorkbookLocation";
         private const string Mapping = "/my:ReportBuilder/my:Export/my:SheetMappings/my:SheetMapping";
 
-        // Two results as the query job leaves them.
+        // Three results as the query job leaves them, the last one with no matching documents.
         private static XmlFormHostItem FormWithResults()
         {
             XmlFormHostItem form = Open();
@@ -23,6 +23,7 @@ namespace Tests
             results.AppendChild("<rows show=\"false\" queryNum=\"1\" docTypeName=\"Orders\"><row><Product>Fig</Product><Qty>5</Qty></row>"
                 + "<row><Product>Pear</Product><Qty>3</Qty></row></rows>");
             results.AppendChild("<rows show=\"false\" queryNum=\"2\" docTypeName=\"CustomersOfTheNorthRegion\"><row><Name>Ann</Name></row></rows>");
+            results.AppendChild("<rows show=\"false\" queryNum=\"3\" docTypeName=\"Orders\"/>");
             return form;
         }
 
@@ -43,9 +44,10 @@ namespace Tests
             string file = Directory.GetFiles(output).Except(before).Single();
             using (var book = new XLWorkbook(file))
             {
-                Assert.Equal(new[] { "Orders-1", "CustomersOfTheNorthR-2" }, book.Worksheets.Select(s => s.Name));
+                Assert.Equal(new[] { "Orders-1", "CustomersOfTheNorthR-2", "Orders-3" }, book.Worksheets.Select(s => s.Name));
                 Assert.Equal(new[] { "A1:B3", "Product", "Qty", "Fig", "5", "Pear", "3" }, Cells(book.Worksheet(1)));
                 Assert.Equal(new[] { "A1:A2", "Name", "Ann" }, Cells(book.Worksheet(2)));
+                Assert.Null(book.Worksheet(3).RangeUsed());
             }
             File.Delete(file);
         }
