@@ -538,10 +538,9 @@ namespace InfoPath_Form_Template {
                             }
                             catch (Exception e)
                             {
-                                // Add throws on a duplicate key, so two mappings for the same
-                                // query that both fail end the whole update through the outer
-                                // catch.
-                                sheetErrorDict.Add(srcSheetName, e.Message);
+                                // Two mappings for the same query can both fail, so a later
+                                // error is added to that query's line.
+                                sheetErrorDict[srcSheetName] = sheetErrorDict.ContainsKey(srcSheetName) ? sheetErrorDict[srcSheetName] + "; " + e.Message : e.Message;
                             }
                         }
                     }
