@@ -411,17 +411,15 @@ namespace InfoPath_Form_Template {
             }
             if (callingControlName.Equals("btnPickReturnField") && !targetValue.Contains("DBXL::") && !string.IsNullOrEmpty(basePath))
             {
-                // This is a substring test, not an ancestor test, so any path that contains
-                // basePath anywhere passes.
-                if (!controlPath.Contains(basePath))
+                // The node must be basePath itself or lie below it.
+                if (!(controlPath + "/").StartsWith(basePath + "/"))
                 {
                     SetNodeValue(FormLogicDom, "/FormLogic/TaskPane/TreeStateWarning", "The selected node does not appear to be a child of the base path node. Please enter the XPath by hand or select a child node of the base path.");
                     return;
                 }
-                // Removes every occurrence of basePath, not just the leading one. With basePath
-                // "schema/a" and controlPath "schema/a/b", this gives "/b" and then "b" after the
-                // leading slash is stripped.
-                string newPath = controlPath.Replace(basePath, "");
+                // Removes the leading basePath. With basePath "schema/a" and controlPath
+                // "schema/a/b", this gives "/b" and then "b" after the leading slash is stripped.
+                string newPath = controlPath.Substring(basePath.Length);
                 if (newPath.StartsWith("/"))
                     newPath = newPath.Substring(1);
                 controlPath = newPath;
