@@ -751,7 +751,8 @@ namespace InfoPath_Form_Template {
                 sampleDataXmlDoc.XmlResolver = null;
                 // The packaged sample data supplies a template node, so each new entry has the
                 // full shape the dropdown binding expects.
-                sampleDataXmlDoc.Load(Template.OpenFileFromPackage("sampledata.xml"));
+                using (var sampleDataStream = Template.OpenFileFromPackage("sampledata.xml"))
+                    sampleDataXmlDoc.Load(sampleDataStream);
                 var sampleDataDom = sampleDataXmlDoc.CreateNavigator();
 
                 //add sheets to form
