@@ -636,7 +636,7 @@ namespace InfoPath_Form_Template {
                 {
                     //delete the Sheet1 sheet(form)
                     if (wb.Sheets.Count > 1)
-                        ((Microsoft.Office.Interop.Excel.Worksheet)sheet).Delete();
+                        sheet.Delete();
 
                     String makeDir = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "ReportBuilderOutput");
                     // A timestamp down to ten-thousandths of a second keeps repeated exports from
