@@ -772,7 +772,7 @@ namespace InfoPath_Form_Template {
                     }
                     else
                     {
-                        var nameString = name.Name.ToString();
+                        var nameString = name.Name;
                         int pos = nameString.IndexOf("!");
                         string parentName = "";
                         // Sheet-scoped names look like "Sheet1!Table". Workbook-level names have

@@ -244,13 +244,13 @@ namespace Microsoft.Office.Interop.Excel
 
     public interface Name
     {
-        object Name { get; }
+        string Name { get; }
         bool Visible { get; }
     }
 
     internal class DefinedName : Name
     {
-        public object Name { get; set; }
+        public string Name { get; set; }
         public bool Visible { get; set; }
     }
 }
