@@ -281,11 +281,10 @@ namespace InfoPath_Form_Template {
 
         public string GetLocalizedString(string xpath)
         {
-            string text = GetNodeValue(
+            return GetNodeValue(
               this.DataSources["Localization"].CreateNavigator(),
               xpath + "[ancestor::Language/@lcid = ancestor::Localization/@selectedLanguage]"
             );
-            return text;
         }
 
         private XPathNodeIterator GetNodes(XPathNavigator dom, String xpath)
@@ -385,8 +384,7 @@ namespace InfoPath_Form_Template {
             // node path and type of the calling control element.
             // e.g. "NwindNS:CustomerID|attribute|btnPickNode2|control|schema"
 
-            char[] delimiterChar = { '|' };
-            string[] args = e.NewValue.Split(delimiterChar);
+            string[] args = e.NewValue.Split('|');
             string targetValue = args[0];
             // The value is split on '|' with no length check, so a value with fewer than five
             // fields throws IndexOutOfRangeException here. Field 4 is the tree type and field 2 is
@@ -419,17 +417,15 @@ namespace InfoPath_Form_Template {
                 }
                 // Removes the leading basePath. With basePath "schema/a" and controlPath
                 // "schema/a/b", this gives "/b" and then "b" after the leading slash is stripped.
-                string newPath = controlPath.Substring(basePath.Length);
-                if (newPath.StartsWith("/"))
-                    newPath = newPath.Substring(1);
-                controlPath = newPath;
+                controlPath = controlPath.Substring(basePath.Length);
+                if (controlPath.StartsWith("/"))
+                    controlPath = controlPath.Substring(1);
             }
 
             // Mapping tokens are stored without their tree prefix. This runs after the base-path
             // handling, which skips token paths.
             if (controlPath.Contains("DBXL::DBXLMappingTokens/")) {
-                string newPath = controlPath.Replace("DBXL::DBXLMappingTokens/", "");
-                controlPath = newPath;
+                controlPath = controlPath.Replace("DBXL::DBXLMappingTokens/", "");
             }
             // Set the path in our memory of the calling control
             SetNodeValue(m_currentFillNode, ".", controlPath);
