@@ -356,9 +356,9 @@ namespace InfoPath_Form_Template {
 
         public void NavigateTaskPane(String HtmlFile)
         {
-            HtmlTaskPane taskPane0 = (HtmlTaskPane)this.TaskPanes[0];
-            taskPane0.Navigate(HtmlFile);
-            taskPane0.Visible = true;
+            HtmlTaskPane taskPane = (HtmlTaskPane)this.TaskPanes[0];
+            taskPane.Navigate(HtmlFile);
+            taskPane.Visible = true;
         }
 
         public void OpenTaskPane()
@@ -506,11 +506,11 @@ namespace InfoPath_Form_Template {
                 var sheetMappings = this.GetNodes(MainDataSource.CreateNavigator(), "/my:ReportBuilder/my:Export/my:SheetMappings/my:SheetMapping[my:QueryName != '']");
                 if (sheetMappings.Count > 0) //Use Sheet info provided by user
                 {
-                    foreach (XPathNavigator varSheetMapping in sheetMappings)
+                    foreach (XPathNavigator sheetMapping in sheetMappings)
                     {
-                        string destSheetName = GetNodeValue(varSheetMapping, "my:SheetName");
-                        string destRange = GetNodeValue(varSheetMapping, "my:TableName");
-                        var srcSheetName = GetNodeValue(varSheetMapping, "my:QueryName");
+                        string destSheetName = GetNodeValue(sheetMapping, "my:SheetName");
+                        string destRange = GetNodeValue(sheetMapping, "my:TableName");
+                        var srcSheetName = GetNodeValue(sheetMapping, "my:QueryName");
                         if (!String.IsNullOrEmpty(srcSheetName))
                         {
                             try
@@ -634,11 +634,11 @@ namespace InfoPath_Form_Template {
                     if (wb.Sheets.Count > 1)
                         sheet.Delete();
 
-                    String makeDir = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "ReportBuilderOutput");
+                    String outputDir = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "ReportBuilderOutput");
                     // A timestamp down to ten-thousandths of a second keeps repeated exports from
                     // overwriting each other. SaveAs adds the default extension.
                     String filename = "ReportBuilderOutput" + DateTime.Now.ToString("yyyyMMddHHmmssffff");
-                    String finalPath = System.IO.Path.Combine(makeDir, filename);
+                    String finalPath = System.IO.Path.Combine(outputDir, filename);
                     System.IO.FileInfo f = new System.IO.FileInfo(finalPath);
                     // Creates the ReportBuilderOutput folder under My Documents if it is missing.
                     // This does nothing if it already exists.
